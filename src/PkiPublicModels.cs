@@ -118,3 +118,69 @@ public sealed class SnapshotInfo
     public string ManifestSha256 { get; set; } = string.Empty;
     public int FileCount { get; set; }
 }
+
+public sealed class CaSlotMetadata
+{
+    public string Slot { get; set; } = string.Empty;
+    public string Subject { get; set; } = string.Empty;
+    public string SerialNumberHex { get; set; } = string.Empty;
+    public string Sha256Thumbprint { get; set; } = string.Empty;
+    public DateTimeOffset NotBeforeUtc { get; set; }
+    public DateTimeOffset NotAfterUtc { get; set; }
+    public string CertificateFileRelative { get; set; } = string.Empty;
+    public string SealedKeyFileRelative { get; set; } = string.Empty;
+    public long CrlNumber { get; set; }
+}
+
+public sealed class IssuedCertificateRecord
+{
+    public string SerialNumberHex { get; set; } = string.Empty;
+    public string IssuerSlot { get; set; } = string.Empty;
+    public string Profile { get; set; } = string.Empty;
+    public string Subject { get; set; } = string.Empty;
+    public string CommonName { get; set; } = string.Empty;
+    public List<string> SubjectAlternativeNames { get; set; } = new();
+    public string Sha256Thumbprint { get; set; } = string.Empty;
+    public DateTimeOffset NotBeforeUtc { get; set; }
+    public DateTimeOffset NotAfterUtc { get; set; }
+    public string CertificateFileRelative { get; set; } = string.Empty;
+    public bool Revoked { get; set; }
+    public DateTimeOffset? RevokedUtc { get; set; }
+    public string RevocationReason { get; set; } = string.Empty;
+}
+
+public sealed class PkiVerificationResult
+{
+    public bool Valid { get; set; }
+    public string Subject { get; set; } = string.Empty;
+    public string Issuer { get; set; } = string.Empty;
+    public string Sha256Thumbprint { get; set; } = string.Empty;
+    public List<string> ChainSubjects { get; set; } = new();
+    public List<string> Errors { get; set; } = new();
+    public string Reason { get; set; } = string.Empty;
+}
+
+public sealed class SealedKeyBlob
+{
+    public int Version { get; set; }
+    public string Slot { get; set; } = string.Empty;
+    public string Kdf { get; set; } = string.Empty;
+    public int Iterations { get; set; }
+    public string SaltB64 { get; set; } = string.Empty;
+    public string NonceB64 { get; set; } = string.Empty;
+    public string TagB64 { get; set; } = string.Empty;
+    public string CiphertextB64 { get; set; } = string.Empty;
+    public DateTimeOffset SealedUtc { get; set; }
+}
+
+public sealed class AuditRecord
+{
+    public long Seq { get; set; }
+    public DateTimeOffset TimestampUtc { get; set; }
+    public string Action { get; set; } = string.Empty;
+    public string Actor { get; set; } = string.Empty;
+    public string Subject { get; set; } = string.Empty;
+    public string Detail { get; set; } = string.Empty;
+    public string PrevHash { get; set; } = string.Empty;
+    public string Hash { get; set; } = string.Empty;
+}
