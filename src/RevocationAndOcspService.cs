@@ -32,12 +32,17 @@ public static class RevocationAndOcspService
         }
 
         // The manifest is saved before the CRL is published so PublishCrl, which reloads it, sees
-        // this revocation.
+        // this revocation. A repeated call keeps the first revocation time.
         issuedRecord.Revoked = true;
-        issuedRecord.RevokedUtc = DateTimeOffset.UtcNow;
+        issuedRecord.RevokedUtc ??= DateTimeOffset.UtcNow;
         issuedRecord.RevocationReason = reason.ToString();
 
         PkiHierarchyEngine.SaveManifest(pkiDir, manifest);
+
+        // The audit entry is written as soon as the revocation is stored, so it is there even if
+        // CRL publication throws.
+        var wormAudit = new WormAuditLedger(pkiDir);
+        wormAudit.Append("REVOKE_CERT", actor, issuedRecord.Subject, $"Serial={issuedRecord.SerialNumberHex}; Reason={reason}");
 
         // IssuerSlot is parsed case-insensitively; an unknown slot name throws after the manifest
         // was already saved as revoked.
@@ -45,11 +50,6 @@ public static class RevocationAndOcspService
         
         // Publish updated CRL immediately
         PublishCrl(pkiDir, issuerSlot, caPassphraseUtf8, actor);
-
-        // The audit entry is written last, so it is missing if CRL publication throws, even though
-        // the revocation is already stored.
-        var wormAudit = new WormAuditLedger(pkiDir);
-        wormAudit.Append("REVOKE_CERT", actor, issuedRecord.Subject, $"Serial={issuedRecord.SerialNumberHex}; Reason={reason}");
 
         return issuedRecord;
     }

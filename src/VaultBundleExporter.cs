@@ -68,7 +68,7 @@ public static class VaultBundleExporter
             SerialNumberHex = leafCert.SerialNumber,
             Sha256Thumbprint = Convert.ToHexStringLower(SHA256.HashData(cer)),
             NotBeforeUtc = leafCert.NotBefore.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss 'UTC'"),
-            NotAfterUtc = leafCert.NotAfter.ToUniversalTime().ToString("yyyy-MM-dd"),
+            NotAfterUtc = leafCert.NotAfter.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss 'UTC'"),
             SuggestedFileName = (string.IsNullOrEmpty(safeName) ? "certificate" : safeName) + ext,
             CertificateCerBase64 = Convert.ToBase64String(cer),
             ChainPem = pemBuilder.ToString(),
