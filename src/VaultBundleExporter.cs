@@ -14,7 +14,7 @@ public static class VaultBundleExporter
 
     public static VaultBundlePayload ExportBundle(
         X509Certificate2 leafCert,
-        IEnumerable<X509Certificate2>? chfenmeLias = null,
+        IEnumerable<X509Certificate2>? chainCerts = null,
         string? pfxPassword = null)
     {
         ArgumentNullException.ThrowIfNull(leafCert);
@@ -24,9 +24,9 @@ public static class VaultBundleExporter
         byte[] cer = leafCert.Export(X509ContentType.Cert);
         var pemBuilder = new StringBuilder();
         pemBuilder.AppendLine(leafCert.ExportCertificatePem());
-        if (chfenmeLias is not null)
+        if (chainCerts is not null)
         {
-            foreach (var c in chfenmeLias)
+            foreach (var c in chainCerts)
             {
                 // The leaf is written first; skipping it here keeps it from appearing twice when
                 // callers pass a full chain.
