@@ -215,7 +215,7 @@ public static partial class PkiHierarchyEngine
         using var issuerRsa = LoadCaPrivateKey(pkiDir, manifest, slot, caPassphraseUtf8);
         // csr.Create needs an issuer certificate that carries its private key. The issuer is used
         // as a copy so that the public and private objects can each be disposed independently.
-        using var issuerChain = issuerPub.CopyWithPrivateKey(issuerRsa);
+        using var issuerWithKey = issuerPub.CopyWithPrivateKey(issuerRsa);
 
         var leafRsa = RSA.Create(req.KeyBits);
         var subject = $"CN={req.CommonName}, O=SYVANIX Global Intelligence, C=ES";
@@ -267,7 +267,7 @@ public static partial class PkiHierarchyEngine
         // counted from this backdated time.
         var notBefore = DateTimeOffset.UtcNow.AddMinutes(-2);
         var serial = GenerateSerial();
-        using var leafPublic = csr.Create(issuerChain, notBefore, notBefore.AddDays(req.ValidityDays), serial);
+        using var leafPublic = csr.Create(issuerWithKey, notBefore, notBefore.AddDays(req.ValidityDays), serial);
         // leafRsa is not disposed here because ownership passes to the caller together with the
         // returned certificate.
         var leafWithKey = leafPublic.CopyWithPrivateKey(leafRsa);
@@ -518,13 +518,13 @@ public static partial class PkiHierarchyEngine
                         writer.WriteCharacterString(UniversalTagNumber.IA5String, suffix, new Asn1Tag(TagClass.ContextSpecific, 2));
                     }
                 }
-                var dentries = new[]
+                var ipBlocks = new[]
                 {
                     (new byte[] { 127, 0, 0, 0 }, new byte[] { 255, 0, 0, 0 }),
                     (new byte[] { 10, 0, 0, 0 }, new byte[] { 255, 0, 0, 0 }),
                     (new byte[] { 192, 168, 0, 0 }, new byte[] { 255, 255, 0, 0 }),
                 };
-                foreach (var (addr, mask) in dentries)
+                foreach (var (addr, mask) in ipBlocks)
                 {
                     using (writer.PushSequence())
                     {

@@ -81,10 +81,10 @@ public static class RevocationAndOcspService
         using var signingPrivateKey = PkiHierarchyEngine.LoadCaPrivateKey(pkiDir, manifest, caSlot, caPassphraseUtf8);
         
         // Attach the RSA private key to the CA certificate for signing
-        using var certificatePointer = caPublicCert.CopyWithPrivateKey(signingPrivateKey);
+        using var caCertWithKey = caPublicCert.CopyWithPrivateKey(signingPrivateKey);
 
         DateTimeOffset nextUpdate = DateTimeOffset.UtcNow.AddDays(validityDays);
-        byte[] crlBytes = crlBuilder.Build(certificatePointer, 
+        byte[] crlBytes = crlBuilder.Build(caCertWithKey, 
             new BigInteger(caMeta.CrlNumber), 
             nextUpdate, 
             HashAlgorithmName.SHA256, 
@@ -271,10 +271,10 @@ public static class RevocationAndOcspService
             if (tag.HasSameClassAndValue(new Asn1Tag(TagClass.ContextSpecific, 2, true)))
             {
                 var requestExtensions = tbsRequestSeq.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 2, true));
-                var extAggregator = requestExtensions.ReadSequence();
-                while (extAggregator.HasData)
+                var extensions = requestExtensions.ReadSequence();
+                while (extensions.HasData)
                 {
-                    var ext = extAggregator.ReadSequence();
+                    var ext = extensions.ReadSequence();
                     string extOid = ext.ReadObjectIdentifier();
                     
                     // The critical flag is optional and defaults to false, so it is only consumed
@@ -429,7 +429,7 @@ public static class RevocationAndOcspService
         var outWriter = new AsnWriter(AsnEncodingRules.DER);
         using (outWriter.PushSequence())
         {
-            outWriter.WriteEnumeratedValue(OcspResponseStatusEnum.Successful);
+            outWriter.WriteEnumeratedValue(OcspResponseStatus.Successful);
             using (outWriter.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 0, true)))
             {
                 using (outWriter.PushSequence())
@@ -533,10 +533,10 @@ public static class RevocationAndOcspService
         if (tbsSeq.HasData && tbsSeq.PeekTag().HasSameClassAndValue(new Asn1Tag(TagClass.ContextSpecific, 1, true)))
         {
             var respExts = tbsSeq.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 1, true));
-            var extAgg = respExts.ReadSequence();
-            while (extAgg.HasData)
+            var extensions = respExts.ReadSequence();
+            while (extensions.HasData)
             {
-                var ext = extAgg.ReadSequence();
+                var ext = extensions.ReadSequence();
                 string extOid = ext.ReadObjectIdentifier();
                 if (ext.HasData && ext.PeekTag() == Asn1Tag.Boolean) ext.ReadBoolean();
                 var extVal = ext.ReadOctetString();
@@ -561,7 +561,7 @@ public static class RevocationAndOcspService
 
     #region Internal Helpers
 
-    private enum OcspResponseStatusEnum
+    private enum OcspResponseStatus
     {
         Successful = 0
     }

@@ -189,7 +189,7 @@ public sealed class WormAuditLedger
         // A field containing '|' can shift the boundaries, so different field values can produce
         // the same hash input.
         const char sep = '|';
-        var sb = string.Join(sep, 
+        var hashInput = string.Join(sep, 
             rec.Seq.ToString(CultureInfo.InvariantCulture),
             rec.TimestampUtc.ToUniversalTime().ToString("O"),
             rec.Action,
@@ -197,6 +197,6 @@ public sealed class WormAuditLedger
             rec.Subject,
             rec.Detail,
             rec.PrevHash);
-        return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(sb)));
+        return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(hashInput)));
     }
 }
