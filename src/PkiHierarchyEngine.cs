@@ -316,7 +316,7 @@ public static partial class PkiHierarchyEngine
             {
                 var pfxBytes = leafWithKey.ExportPkcs12(
                     new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 300_000),
-                    optionalPfxPassphrase!);
+                    optionalPfxPassphrase);
                 var pfxPath = Path.Combine(outDir, baseTag + ".pfx");
                 File.WriteAllBytes(pfxPath, pfxBytes);
                 // Permissions are restricted only after the PFX has already been written to disk.

@@ -27,7 +27,7 @@ public sealed class PkiInitOptions
     /// Key-derivation iteration count; raising it slows each derivation in proportion, so 1,200,000
     /// takes about twice as long as 600,000.
     /// </summary>
-    public int KdfIterations { get; set; } = 600_000;
+    public int KdfIterations { get; set; } = SealedKeyStore.DefaultPbkdf2Iterations;
     public int RootValidityYears { get; set; } = 20;
     public int IntermediateValidityYears { get; set; } = 10;
     public string Actor { get; set; } = "fenmelia-operator";

@@ -234,7 +234,7 @@ public static class SealedKeyStore
             string actual = Sha256FileHex(sourcePath);
             if (!string.Equals(actual, kvp.Value, StringComparison.OrdinalIgnoreCase))
             {
-                throw new System.Security.Cryptography.CryptographicException("Snapshot integrity verification failed for: " + kvp.Key);
+                throw new CryptographicException("Snapshot integrity verification failed for: " + kvp.Key);
             }
         }
 
